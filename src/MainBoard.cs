@@ -61,15 +61,13 @@ namespace LegoMyCandy
         {
            
             Stream inStream = Console.OpenStandardInput();
-            byte[] buffer = new byte[1024];
-            int bytesRead;
-            // Blocks until input arrives and ends when standard input closes (Read returns 0). One
-            // read is one command, so two commands arriving together become a single string.
-            while (inStream.CanRead && (bytesRead = inStream.Read(buffer, 0, buffer.Length)) > 0)
+            StreamReader reader = new StreamReader(inStream, System.Text.Encoding.UTF8);
+            string line;
+            // Blocks until a whole line arrives and ends when standard input closes (ReadLine
+            // returns null). One line is one command, however the reads split or join them.
+            while (inStream.CanRead && (line = reader.ReadLine()) != null)
             {
-                var b = new byte[bytesRead];
-                Buffer.BlockCopy(buffer, 0, b, 0, bytesRead);
-                string data = System.Text.Encoding.UTF8.GetString(b).Trim();
+                string data = line.Trim();
 
                 if (!data.StartsWith(INSTRUCTION_PREFIX))
                 {
@@ -221,10 +219,18 @@ namespace LegoMyCandy
                                         // Recorded only after GATT services are read successfully,
                                         // so a failed attempt can be retried on the next
                                         // advertisement.
-                                        registeredBluetoothDevices.Add(btAdv.BluetoothAddress);
+                                        lock (registeredBluetoothDevices)
+                                        {
+                                            registeredBluetoothDevices.Add(btAdv.BluetoothAddress);
+                                        }
                                         hub = new Hub(bluetoothLeDevice, Hub.Types.POWERED_UP_REMOTE);
                                     }
                                 }
+                            }
+                            // A device that did not become the hub is closed again.
+                            if (!registeredBluetoothDevices.Contains(btAdv.BluetoothAddress))
+                            {
+                                bluetoothLeDevice.Dispose();
                             }
                         }
                     } catch (Exception e)

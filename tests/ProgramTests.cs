@@ -52,9 +52,8 @@ namespace LegoMyCandy.Tests
 
             program.Send(Prefix + "motor.a");
             program.WaitFor("Received command 'motor.a'");
-            program.Send(Prefix + "motor.x.50");
+            program.Send(Prefix + "motor.x.50\n" + Prefix + "motor.b.-30");
             program.WaitFor("Received command 'motor.x.50'");
-            program.Send(Prefix + "motor.b.-30");
             program.WaitFor("write 08-00-81-01-11-51-00-E2");
 
             Assert.Equal(new[]
