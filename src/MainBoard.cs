@@ -99,11 +99,11 @@ namespace LegoMyCandy
                     }
                     // Expected form is "motor.<port>.<power>", for example "motor.a.50" sends
                     // power 50 to port "A". Malformed commands are dropped with nothing sent back.
-                    string[] temp = instruction.Split('.');
+                    string[] parts = instruction.Split('.');
                     int power;
-                    if (temp.Length > 2 && int.TryParse(temp[2], out power))
+                    if (parts.Length > 2 && int.TryParse(parts[2], out power))
                     {
-                        string port = temp[1].ToUpper();
+                        string port = parts[1].ToUpper();
                         WriteLine($"Sending power '{power}' to port '{port}'");
                         hub.SetMotorSpeed(port, power);
                     }
@@ -254,16 +254,16 @@ namespace LegoMyCandy
                     if (btAdv.Advertisement.ManufacturerData.Count > 0)
                     {
                         BluetoothLEManufacturerData manifacturerData = btAdv.Advertisement.ManufacturerData[0];
-                        byte[] data1 = new byte[manifacturerData.Data.Length];
+                        byte[] manufacturerBytes = new byte[manifacturerData.Data.Length];
                         using (var reader = DataReader.FromBuffer(manifacturerData.Data))
                         {
-                            reader.ReadBytes(data1);
+                            reader.ReadBytes(manufacturerBytes);
                         }
                         foreach (Hub.HubManufacturerID value in (Hub.HubManufacturerID[])Enum.GetValues(typeof(Hub.HubManufacturerID)))
                         {
                             // The second manufacturer data byte is matched against the enum
                             // values; data shorter than two bytes throws here.
-                            if (value != Hub.HubManufacturerID.UNKNOWN && data1[1] == (byte)value)
+                            if (value != Hub.HubManufacturerID.UNKNOWN && manufacturerBytes[1] == (byte)value)
                             {
                                 return value;
                             }
