@@ -56,7 +56,7 @@ namespace LegoTrainProject
             if (portId >= 0)
             {
                 // Port output command, StartPower(Power) through WriteDirectModeData.
-                Write(new byte[] { 0x08, 0x00, 0x81, (byte)portId, 0x11, 0x51, 0x00, (byte)(sbyte)power });
+                Write(new byte[] { 0x08, 0x00, 0x81, (byte)portId, 0x11, 0x51, 0x00, (byte)power });
             }
         }
 

@@ -167,8 +167,7 @@ namespace LegoMyCandy
                 await TryToConnect();
             } catch (Exception e)
             {
-                string message = $"Exception{e.Message}";
-                WriteLine(message);
+                WriteLine($"Exception{e.Message}");
             }
         }
 
@@ -235,8 +234,7 @@ namespace LegoMyCandy
                         }
                     } catch (Exception e)
                     {
-                        string message = $"Exception while connecting {e.Message}{e.StackTrace}";
-                        WriteLine(message);
+                        WriteLine($"Exception while connecting {e.Message}{e.StackTrace}");
                      
                     }
                 }
@@ -259,7 +257,7 @@ namespace LegoMyCandy
                         {
                             reader.ReadBytes(manufacturerBytes);
                         }
-                        foreach (Hub.HubManufacturerID value in (Hub.HubManufacturerID[])Enum.GetValues(typeof(Hub.HubManufacturerID)))
+                        foreach (Hub.HubManufacturerID value in Enum.GetValues(typeof(Hub.HubManufacturerID)))
                         {
                             // The second manufacturer data byte is matched against the enum
                             // values; data shorter than two bytes throws here.
