@@ -27,7 +27,7 @@ namespace LegoTrainProject
             POWERED_UP_REMOTE
         }
 
-        private static readonly Guid HUB_SERVICE = Guid.Parse("00001623-1212-efde-1623-785feabcd123");
+        public static readonly Guid HUB_SERVICE = Guid.Parse("00001623-1212-efde-1623-785feabcd123");
         private static readonly Guid HUB_CHARACTERISTIC = Guid.Parse("00001624-1212-efde-1623-785feabcd123");
         /// <summary>
         /// Port names in the order of their port ids, 0x00 to 0x03.

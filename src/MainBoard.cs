@@ -247,7 +247,7 @@ namespace LegoMyCandy
             foreach (Guid guid in btAdv.Advertisement.ServiceUuids)
             {
                 // Devices not advertising this service UUID are reported UNKNOWN.
-                if (guid == Guid.Parse("00001623-1212-efde-1623-785feabcd123"))
+                if (guid == Hub.HUB_SERVICE)
                 {
                     if (btAdv.Advertisement.ManufacturerData.Count > 0)
                     {
